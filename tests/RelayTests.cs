@@ -8,9 +8,6 @@ namespace BRANELIA.Tests
 {
     public class RelayTests
     {
-        const string Up = "{\"event\":\"relay_status\",\"data\":{\"connected\":true}}";
-        const string Down = "{\"event\":\"relay_status\",\"data\":{\"connected\":false}}";
-
         // ============================================================ command line
 
         [Fact]
