@@ -30,11 +30,7 @@ namespace BRANELIA.Tests
 
         void WaitFor(string name, string text)
         {
-            for (int waited = 0; !Text(name).Contains(text); waited += 100)
-            {
-                if (waited > 20000) throw new TimeoutException("no \"" + text + "\" in " + name + ":\n" + Text(name) + "\n" + Text("log"));
-                Thread.Sleep(100);
-            }
+            Proc.Poll(() => Text(name), text);
         }
 
         static bool Listening(int port)
