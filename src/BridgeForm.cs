@@ -53,7 +53,7 @@ namespace BRANELIA
             string key = _key.Text.Trim();
             if (key.Length == 0) { Log.Write("ERROR: an API key is required."); return; }
             Settings.Key = key;
-            Int32.TryParse(_port.Text.Trim(), out Settings.Port);
+            if (Int32.TryParse(_port.Text.Trim(), out int port)) Settings.Port = port;
             Settings.Save();
 
             Program.ApiKey = Settings.Key;

@@ -78,11 +78,18 @@ namespace BRANELIA.Tests
                     Click();
                     WaitFor("state", "Idle");
                     Assert.False(Listening(pp));
+
+                    // Settings that can't be written are reported in the log.
+                    File.Delete(file);
+                    Directory.CreateDirectory(file);
+                    Click();
+                    WaitFor("log", "ERROR: settings not saved");
                 }
                 finally
                 {
                     _form.Invoke(new Action(_form.Close));
                     ui.Join();
+                    if (Directory.Exists(file)) Directory.Delete(file);
                     File.Delete(file);
                 }
             }

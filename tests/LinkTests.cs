@@ -108,6 +108,13 @@ namespace BRANELIA.Tests
                 panel.Send("hello");
                 panel.Send("REQ\t5\tDELETE\t/automatedTrades/9");
                 Assert.Contains("\"id\":5,\"status\":404", panel.Next());
+
+                // Past the relay's read buffers, a message comes in several pieces, and the
+                // three-byte characters are split between them.
+                string note = new string('€', 30000);
+                panel.Send("REQ\t6\tPOST\t/automatedTrades\t{\"note\":\"" + note + "\"}");
+                both = panel.Next() + panel.Next();
+                Assert.Contains("{\"event\":\"snapshot\",\"data\":[{\"symbol\":\"EURUSD\",\"id\":1},{\"note\":\"" + note + "\",\"id\":2}]}", both);
             }
         }
 
